@@ -24,8 +24,8 @@ namespace LoadFix.Tests
 
             string second = Game.Launch(root);
             Assert.Contains("Internal cache loaded: 2 props, 2 spaces.", second);
-            Assert.Contains("(hits: 2, misses: 0)", second.Substring(second.IndexOf("InternalProp")));
-            Assert.Contains("(hits: 2, misses: 0)", second.Substring(second.IndexOf("InternalSpace")));
+            Assert.Matches(@"InternalProp — 2 props in \d+ms \(hits: 2, misses: 0\)", second);
+            Assert.Matches(@"InternalSpace — 2 spaces in \d+ms \(hits: 2, misses: 0\)", second);
 
             File.WriteAllText(props, "PROP\n{\n\tname = ButtonSquare\n\tscale = 2\n}\nPROP\n{\n\tname = AltimeterDial\n}\n");
             Assert.Matches(@"InternalProp — 2 props in \d+ms \(hits: 1, misses: 1\)", Game.Launch(root));
