@@ -24,7 +24,6 @@ namespace UnityEngine
         public MonoBehaviour AddComponent(Type componentType)
         {
             var component = (MonoBehaviour)Activator.CreateInstance(componentType, true);
-            component.gameObject = this;
             MonoBehaviour.Call(component, "Awake");
             MonoBehaviour.Unstarted.Add(component);
             return component;
@@ -35,7 +34,6 @@ namespace UnityEngine
     {
         internal static readonly List<MonoBehaviour> Unstarted = new List<MonoBehaviour>();
         static readonly List<Coroutine> Running = new List<Coroutine>();
-        public GameObject gameObject;
 
         internal static void Call(MonoBehaviour component, string message) =>
             component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)
