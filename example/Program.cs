@@ -9,7 +9,7 @@ using KSP.UI.Screens;
 using StbImageSharp;
 using UnityEngine;
 
-static class Program
+public static class Program
 {
     static void Main(string[] args)
     {
@@ -45,16 +45,7 @@ static class Program
 
         // Editor: each search text typed one character a frame.
         var categorizer = (PartCategorizer)new GameObject("PartCategorizer").AddComponent(typeof(PartCategorizer));
-        foreach (string text in args.Skip(1))
-        {
-            for (int i = 1; i <= text.Length; i++)
-            {
-                categorizer.searchFieldText = text.Substring(0, i);
-                categorizer.SearchField_OnValueChange(categorizer.searchFieldText);
-                MonoBehaviour.RunFrame();
-            }
-            RunFrames();
-        }
+        foreach (string text in args.Skip(1)) Type(categorizer, text);
 
         // The running game would outlive the thread-pool work (prewarm, DDS writes): wait for it.
         ThreadPool.GetMaxThreads(out int maxWorkers, out _);
@@ -65,7 +56,19 @@ static class Program
         }
     }
 
-    static void RunFrames()
+    // Types the text into the search field one character a frame, then runs frames until the search is done.
+    public static void Type(PartCategorizer categorizer, string text)
+    {
+        for (int i = 1; i <= text.Length; i++)
+        {
+            categorizer.searchFieldText = text.Substring(0, i);
+            categorizer.SearchField_OnValueChange(categorizer.searchFieldText);
+            MonoBehaviour.RunFrame();
+        }
+        RunFrames();
+    }
+
+    public static void RunFrames()
     {
         while (MonoBehaviour.RunFrame() > 0) { }
     }

@@ -20,27 +20,15 @@ namespace LoadFix.Tests
             return (PartCategorizer)new GameObject("PartCategorizer").AddComponent(typeof(PartCategorizer));
         }
 
-        // Types the text one character a frame, then runs frames until the search is done.
-        static void Type(string text)
-        {
-            for (int i = 1; i <= text.Length; i++)
-            {
-                Categorizer.searchFieldText = text.Substring(0, i);
-                Categorizer.SearchField_OnValueChange(Categorizer.searchFieldText);
-                MonoBehaviour.RunFrame();
-            }
-            while (MonoBehaviour.RunFrame() > 0) { }
-        }
-
         [Fact]
         public void EachTypedTextRunsOneSearchKeepingTheMatchingParts()
         {
             int mark = Game.Mark;
-            Type("fuel");
+            Program.Type(Categorizer, "fuel");
             Assert.Single(Regex.Matches(Game.LogSince(mark), "Search \""));
             Assert.Equal(new[] { "fuelTankSmall", "liquidEngine" }, Categorizer.searchResults.Select(p => p.name));
 
-            Type("tank");
+            Program.Type(Categorizer, "tank");
             Assert.Equal(2, Regex.Matches(Game.LogSince(mark), "Search \"").Count);
             Assert.Equal(new[] { "fuelTankSmall", "rcsTankMini" }, Categorizer.searchResults.Select(p => p.name));
         }
@@ -55,7 +43,7 @@ namespace LoadFix.Tests
             Assert.True(Categorizer.PartMatchesSearch(part, terms));
             Categorizer.SearchField_OnValueChange("p");
             Assert.False(Categorizer.PartMatchesSearch(part, terms));
-            while (MonoBehaviour.RunFrame() > 0) { }
+            Program.RunFrames();
         }
     }
 }

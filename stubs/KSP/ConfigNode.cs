@@ -35,7 +35,7 @@ public class ConfigNode
         return true;
     }
 
-    // Returns a node holding what the file holds, or null when it can't be read.
+    // Returns a node holding what the file holds, or null when there is no such file.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static ConfigNode Load(string fileFullName)
     {
