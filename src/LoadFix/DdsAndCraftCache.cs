@@ -164,7 +164,7 @@ namespace LoadFix
                     int dataStart = (int)br.BaseStream.Position;
                     int dataLen   = fileBytes.Length - dataStart;
                     byte[] rawData = new byte[dataLen];
-                    System.Array.Copy(fileBytes, dataStart, rawData, 0, dataLen);
+                    Array.Copy(fileBytes, dataStart, rawData, 0, dataLen);
                     tex.LoadRawTextureData(rawData);
                     tex.Apply(updateMipmaps: false, makeNoLongerReadable: true);
                     return tex;

@@ -31,7 +31,7 @@ namespace LoadFix
         {
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                var paths = new System.Collections.Generic.List<string>();
+                var paths = new List<string>();
                 foreach (string dir in dirs)
                 {
                     if (!Directory.Exists(dir)) continue;
@@ -43,10 +43,9 @@ namespace LoadFix
                 int completed = 0, total = paths.Count;
                 foreach (string p in paths)
                 {
-                    string cap = p;
                     ThreadPool.QueueUserWorkItem(__ =>
                     {
-                        try { using (var fs = File.OpenRead(cap)) { byte[] buf = new byte[65536]; while (fs.Read(buf, 0, buf.Length) > 0) { } } }
+                        try { using (var fs = File.OpenRead(p)) { byte[] buf = new byte[65536]; while (fs.Read(buf, 0, buf.Length) > 0) { } } }
                         catch { }
                         finally { if (Interlocked.Increment(ref completed) == total) Log("Scene prewarm complete — " + total + " files."); }
                     });
@@ -73,7 +72,7 @@ namespace LoadFix
             // Run on a thread-pool thread so we don't delay main-menu startup.
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                var paths = new System.Collections.Generic.List<string>();
+                var paths = new List<string>();
 
                 foreach (string ext in new[] { "*.mu", "*.dds", "*.bundle" })
                     try { paths.AddRange(Directory.GetFiles(gameData, ext, SearchOption.AllDirectories)); } catch { }
@@ -94,12 +93,11 @@ namespace LoadFix
 
                 foreach (string p in paths)
                 {
-                    string cap = p;
                     ThreadPool.QueueUserWorkItem(__ =>
                     {
                         try
                         {
-                            using (var fs = File.OpenRead(cap))
+                            using (var fs = File.OpenRead(p))
                             {
                                 byte[] buf = new byte[65536];
                                 while (fs.Read(buf, 0, buf.Length) > 0) { }
@@ -119,8 +117,8 @@ namespace LoadFix
         static void ApplyPatches()
         {
             var harmony = new Harmony("com.loadfix.ksp");
-            var succeeded = new System.Collections.Generic.List<string>();
-            var skipped = new System.Collections.Generic.List<string>();
+            var succeeded = new List<string>();
+            var skipped = new List<string>();
             foreach (Type type in Assembly.GetExecutingAssembly().GetTypes())
             {
                 if (type.GetCustomAttribute<HarmonyPatch>() == null) continue;

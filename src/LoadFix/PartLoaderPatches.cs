@@ -86,7 +86,7 @@ namespace LoadFix.PartLoad
 
         internal static void Init(string dir)
         {
-            _cachePath = System.IO.Path.Combine(dir, "InternalCache.cfg");
+            _cachePath = Path.Combine(dir, "InternalCache.cfg");
             Load();
         }
 
@@ -128,7 +128,7 @@ namespace LoadFix.PartLoad
 
         static void Load()
         {
-            if (_cachePath == null || !System.IO.File.Exists(_cachePath)) return;
+            if (_cachePath == null || !File.Exists(_cachePath)) return;
             try
             {
                 ConfigNode root = ConfigNode.Load(_cachePath);

@@ -63,10 +63,8 @@ namespace LoadFix
                     { skipped++; continue; }
 
                     // Phase 2 (thread pool): write pre-built bytes to disk
-                    string capPath = ddsPath; byte[] capRaw = raw;
-                    int capW = w, capH = h, capMips = mips; bool capDxt5 = dxt5;
-                    System.Threading.ThreadPool.QueueUserWorkItem(_ =>
-                        DdsUtil.WriteRaw(capPath, capRaw, capW, capH, capMips, capDxt5));
+                    ThreadPool.QueueUserWorkItem(_ =>
+                        DdsUtil.WriteRaw(ddsPath, raw, w, h, mips, dxt5));
                     written++;
                     if (_msg != null)
                         _msg.message = "[LoadFix] Building DDS cache: " + written + " / " + total;
