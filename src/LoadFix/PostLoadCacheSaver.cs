@@ -58,11 +58,11 @@ namespace LoadFix
                     byte[] raw;
                     int w, h, mips;
                     bool dxt5;
-                    // Phase 1 (main thread): read pixels off the GPU
+                    // Main thread: read pixels off the GPU
                     if (!DdsUtil.Prepare(ti.texture, out raw, out w, out h, out mips, out dxt5))
                     { skipped++; continue; }
 
-                    // Phase 2 (thread pool): write pre-built bytes to disk
+                    // Thread pool: write pre-built bytes to disk
                     ThreadPool.QueueUserWorkItem(_ =>
                         DdsUtil.WriteRaw(ddsPath, raw, w, h, mips, dxt5));
                     written++;
